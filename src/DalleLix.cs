@@ -26,4 +26,13 @@ namespace DalleLix {
     /// </summary>
     [ComVisible(false)]
     public delegate void _ITgSignEvent_OnDevEventEventHandler([In] int lEventType);
+    
+    /// <summary>
+    /// The .NET event interface of the _ITgSignEvent source: on the first OnDevEvent += on a
+    /// component, the runtime creates the provider named here over it.
+    /// </summary>
+    [ComEventInterface(typeof(_ITgSignEvent), typeof(_ITgSignEvent_EventProvider))]
+    public interface _ITgSignEvent_Event {
+        event _ITgSignEvent_OnDevEventEventHandler OnDevEvent;
+    }
 }

@@ -124,6 +124,26 @@ namespace DalleLix {
             // The cast throws if source does not implement IConnectionPointContainer.
             m_ConnectionPointContainer = (System.Runtime.InteropServices.ComTypes.IConnectionPointContainer)source;
         }
+        // Unadvises every sink and releases the connection point, under the lock that add and
+        // remove take; the next add runs Init again. With nothing advised it does nothing.
+        private void Finalize() {
+            bool lockTaken = false;
+            try {
+                System.Threading.Monitor.Enter(this, ref lockTaken);
+                if (m_ConnectionPoint != null) {
+                    foreach (_ITgSignEvent_SinkHelper sinkHelper in m_aEventSinkHelpers) {
+                        m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
+                    }
+                    System.Runtime.InteropServices.Marshal.ReleaseComObject(m_ConnectionPoint);
+                    m_ConnectionPoint = null;
+                    m_aEventSinkHelpers = null;
+                }
+            } finally {
+                if (lockTaken) {
+                    System.Threading.Monitor.Exit(this);
+                }
+            }
+        }
         public void Dispose() {
             Finalize();
             System.GC.SuppressFinalize(this);
