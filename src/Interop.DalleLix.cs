@@ -92,7 +92,7 @@ namespace DalleLix {
                                 // Only the first sink whose delegate equals the handler is
                                 // removed; adding the same handler twice creates two sinks with
                                 // separate cookies, so it must be removed twice.
-                                if (sinkHelper.m_OnDevEventDelegate != null && ((System.Delegate)sinkHelper.m_OnDevEventDelegate).Equals(value)) {
+                                if (sinkHelper.m_OnDevEventDelegate != null && sinkHelper.m_OnDevEventDelegate.Equals(value)) {
                                     m_aEventSinkHelpers.RemoveAt(index);
                                     m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
                                     // count was read before RemoveAt, so a value above 1 means
