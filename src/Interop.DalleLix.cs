@@ -21,7 +21,6 @@ namespace DalleLix {
         private System.Collections.ArrayList m_aEventSinkHelpers;
         private System.Runtime.InteropServices.ComTypes.IConnectionPoint m_ConnectionPoint;
         private void Init() {
-            System.Runtime.InteropServices.ComTypes.IConnectionPoint connectionPoint = null;
             System.Guid eventInterfaceId;
             byte[] idBytes = new byte[16];
             idBytes[0] = 29;
@@ -43,14 +42,12 @@ namespace DalleLix {
             // The 16 bytes form the event interface id that FindConnectionPoint looks up on the
             // source.
             eventInterfaceId = new System.Guid(idBytes);
-            m_ConnectionPointContainer.FindConnectionPoint(ref eventInterfaceId, out connectionPoint);
-            m_ConnectionPoint = connectionPoint;
+            m_ConnectionPointContainer.FindConnectionPoint(ref eventInterfaceId, out m_ConnectionPoint);
             m_aEventSinkHelpers = new System.Collections.ArrayList();
         }
         public event _ITgSignEvent_OnDevEventEventHandler OnDevEvent {
             add {
                 _ITgSignEvent_SinkHelper sinkHelper;
-                int cookie;
                 bool lockTaken = false;
                 try {
                     // Add and remove both lock this instance, so the list, cookies and connection
@@ -62,11 +59,9 @@ namespace DalleLix {
                         Init();
                     }
                     sinkHelper = new _ITgSignEvent_SinkHelper();
-                    cookie = 0;
                     // Advise runs before the sink is stored, so if it throws, the list is
                     // unchanged and no cookie is kept.
-                    m_ConnectionPoint.Advise(sinkHelper, out cookie);
-                    sinkHelper.m_dwCookie = cookie;
+                    m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
                     sinkHelper.m_OnDevEventDelegate = value;
                     m_aEventSinkHelpers.Add(sinkHelper);
                 } finally {
