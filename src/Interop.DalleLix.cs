@@ -8,7 +8,6 @@ namespace DalleLix {
             // With no delegate set, the device event is dropped.
             if (m_OnDevEventDelegate != null) {
                 m_OnDevEventDelegate.Invoke(eventCode);
-                return;
             }
         }
         internal _ITgSignEvent_SinkHelper() {
